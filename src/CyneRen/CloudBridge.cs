@@ -25,12 +25,13 @@ public sealed class CloudBridge
 {
     /// <summary>
     /// Every Request path is appended directly to this base, so paths must begin with a slash.
+    /// SELDAREL_API_BASE, when set, points it at another service.
     /// </summary>
-    private const string Base = "https://service.example:18080";
+    internal static string Base => Environment.GetEnvironmentVariable("SELDAREL_API_BASE") ?? "https://service.example:18080";
     private readonly HttpClient _http;
     private readonly ShellForm _form;
     private readonly StreamEngine _stream;
-    private const string UsbipInstallerUrl = "https://www.service.example/release/usbipd-win_5.3.0_x64.msi";
+    private static string UsbipInstallerUrl => Environment.GetEnvironmentVariable("SELDAREL_USBIP_URL") ?? "https://www.service.example/release/usbipd-win_5.3.0_x64.msi";
     /// <summary>
     /// Expected installer size; DownloadUsbip treats an existing file within 1024 bytes of it as
     /// already downloaded.
@@ -279,8 +280,8 @@ public sealed class CloudBridge
             // ResponseHeadersRead lets the body be streamed to disk instead of buffered in memory.
             using var res = await _http.GetAsync(UsbipInstallerUrl, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
             res.EnsureSuccessStatusCode();
-            await using var input = await res.Content.ReadAsStreamAsync().ConfigureAwait(false);
-            await using (var output = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None, 65536, true))
+            using var input = await res.Content.ReadAsStreamAsync().ConfigureAwait(false);
+            using (var output = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None, 65536, true))
                 await input.CopyToAsync(output).ConfigureAwait(false);
             File.Move(part, file, true);
             RevealFile(file);

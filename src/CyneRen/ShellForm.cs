@@ -182,7 +182,7 @@ public sealed class ShellForm : Form
         if (WindowState == FormWindowState.Maximized) return; // 最大化没有边可拖
         ReleaseCapture();
         // The edge value is forwarded unchanged as the hit-test code.
-        SendMessage(Handle, WM_NCLBUTTONDOWN, edge, IntPtr.Zero);
+        SendMessage(Handle, WM_NCLBUTTONDOWN, (IntPtr)edge, IntPtr.Zero);
     }
 
     /// <summary>

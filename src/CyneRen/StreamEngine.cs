@@ -185,7 +185,7 @@ public sealed class StreamEngine
     /// </summary>
     private const int DesktopAppId = 25818427;
     private const int BigScreenAppId = 213234127;
-    private static readonly Regex HostRe = new(@"^[A-Za-z0-9.-]+:\d{1,5}$", RegexOptions.Compiled);
+    internal static readonly Regex HostRe = new(@"^[A-Za-z0-9.-]+:\d{1,5}$", RegexOptions.Compiled);
     private static readonly Regex PinRe = new(@"^\d{4}$", RegexOptions.Compiled);
 
     /// <summary>
