@@ -110,7 +110,7 @@ internal static class HostServer
         try
         {
             OpenSsl(dir, "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 365 -subj /CN=" + _name);
-            OpenSsl(dir, "pkcs12 -export -inkey key.pem -in cert.pem -out host.pfx -passout pass:host");
+            OpenSsl(dir, "pkcs12 -export -inkey key.pem -in cert.pem -out host.pfx -passout pass:host -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
             _certPem = File.ReadAllText(Path.Combine(dir, "cert.pem")).Replace("\r", "");
             return new X509Certificate2(Path.Combine(dir, "host.pfx"), "host", X509KeyStorageFlags.Exportable);
         }
