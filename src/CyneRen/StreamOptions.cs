@@ -143,7 +143,6 @@ internal sealed class StreamOptions
         // Without the portable marker nothing is written and the call returns silently.
         var ini = PortableIni(exe);
         if (ini == null) return;
-        Directory.CreateDirectory(Path.GetDirectoryName(ini)!);
         // The INI stores mouse mode as a digit; "relative" and any other value map to "0".
         var mouse = MouseMode switch { "absolute-video" => "1", "absolute-local" => "2", "relative-local" => "3", _ => "0" };
         var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
@@ -219,6 +218,7 @@ internal sealed class StreamOptions
             if (found >= 0) lines[found] = setting;
             else { lines.Insert(sectionEnd, setting); sectionEnd++; }
         }
+        Directory.CreateDirectory(Path.GetDirectoryName(ini)!);
         // UTF8Encoding(false) writes the file without a byte-order mark.
         File.WriteAllLines(ini, lines, new System.Text.UTF8Encoding(false));
     }
