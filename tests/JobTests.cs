@@ -1,6 +1,5 @@
 // One test a job of JOBS.md, through CloudBridge created by a real ShellForm.
 using System.Diagnostics;
-using System.Windows.Forms;
 using Xunit;
 using static CyneRen.Tests.Stands;
 
@@ -9,23 +8,6 @@ namespace CyneRen.Tests;
 [Collection("stands")]
 public sealed class JobTests
 {
-    private static ShellForm Form = null!;
-    private static CloudBridge Bridge = null!;
-
-    // The form lives on its own UI thread with a message loop, as under Application.Run.
-    static JobTests()
-    {
-        using var ready = new ManualResetEventSlim();
-        ShellForm? form = null;
-        var ui = new Thread(() => { form = new(""); _ = form.Handle; ready.Set(); Application.Run(); }) { IsBackground = true };
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        ready.Wait();
-        Form = form!;
-        Bridge = new(Form);
-        AppDomain.CurrentDomain.DomainUnload += (_, _) => Form.Invoke(Application.ExitThread);
-    }
-
     private static void Ui(Action job) => Form.Invoke(job);
 
     [Fact]

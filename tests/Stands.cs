@@ -2,6 +2,7 @@
 // settings at them.
 using System.Diagnostics;
 using System.Text.Json;
+using System.Windows.Forms;
 using Xunit;
 
 namespace CyneRen.Tests;
@@ -13,6 +14,8 @@ public sealed class Stands : IDisposable
     public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", ".."));
     public static readonly string Temp = Path.Combine(Path.GetTempPath(), "cyneren-tests-" + Guid.NewGuid().ToString("N"));
     private readonly List<Process> _services = new();
+    public static ShellForm Form { get; private set; } = null!;
+    public static CloudBridge Bridge { get; private set; } = null!;
 
     public Stands()
     {
@@ -26,9 +29,19 @@ public sealed class Stands : IDisposable
         Start("backend", "--port", "18181", "--files", Path.Combine(Temp, "files"));
         Start("host", "--port", "47999", "--pin", "1234");
         Until(() => Ping(Api + "/app/getLastestVersion") && Ping("http://" + Host + "/serverinfo"));
+        // The form lives on its own UI thread with a message loop, as under Application.Run.
+        using var ready = new ManualResetEventSlim();
+        var ui = new Thread(() => { Form = new(""); _ = Form.Handle; ready.Set(); Application.Run(); }) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        ready.Wait();
+        Bridge = new(Form);
     }
 
-    private void Start(params string[] args)
+    private void Start(params string[] args) => _services.Add(Serve(args));
+
+    /// <summary>Starts one stand-in of stubs/Services with the given verb and options.</summary>
+    public static Process Serve(params string[] args)
     {
         var exe = Path.Combine(Root, "stubs", "Services", "bin", "Debug", "net48", "Services.exe");
         var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -37,7 +50,7 @@ public sealed class Stands : IDisposable
         p.ErrorDataReceived += (_, _) => { };
         p.BeginOutputReadLine();
         p.BeginErrorReadLine();
-        _services.Add(p);
+        return p;
     }
 
     private static bool Ping(string url)
@@ -61,6 +74,7 @@ public sealed class Stands : IDisposable
 
     public void Dispose()
     {
+        Form.Invoke(Application.ExitThread);
         foreach (var p in _services) { try { p.Kill(); } catch { } }
         try { Directory.Delete(Temp, true); } catch { }
     }
