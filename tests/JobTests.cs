@@ -10,6 +10,15 @@ public sealed class JobTests
 {
     private static void Ui(Action job) => Form.Invoke(job);
 
+    /// <summary>Runs xdotool in the tests' X session, as a user's hand on the windows.</summary>
+    private static string Xdo(string args)
+    {
+        using var p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return output.Trim();
+    }
+
     [Fact]
     public void Start_SelfTestWritesVersionReply()
     {
@@ -54,10 +63,17 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void ExternalLinks_OnlyHttp()
+    public void ExternalLinks_OnlyHttpOpenInBrowser()
     {
-        Assert.False(Bridge.OpenExternal("file:///etc/passwd"));
+        Assert.True(Bridge.OpenExternal("https://www.example.com/"));
+        Assert.True(Bridge.OpenExternal(Api + "/app/getLastestVersion"));
+        Assert.False(Bridge.OpenExternal("ftp://www.example.com/a"));
         Assert.False(Bridge.OpenExternal("/relative"));
+        using var shell = Shell("window.open('https://www.example.com/new'); setTimeout(() => chrome.webview.hostObjects.bridge.CloseWindow(), 500);", new());
+        Assert.True(shell.WaitForExit(60000));
+        Until(() => Logged().Contains("browser https://www.example.com/new"));
+        Assert.Contains("browser " + Api + "/app/getLastestVersion", Logged());
+        Assert.Equal(3, File.ReadAllLines(ShellLog).Count(l => l.StartsWith("browser ")));
     }
 
     [Fact]
@@ -68,6 +84,7 @@ public sealed class JobTests
         Assert.Contains("dark", Bridge.GetSettings());
         Assert.Equal(Path.Combine(AppContext.BaseDirectory, "data", "settings.json"), Bridge.GetSettingsPath());
         Bridge.RevealSettings();
+        Until(() => Logged().Contains("explorer " + Bridge.GetSettingsPath()));
     }
 
     [Fact]
@@ -82,11 +99,17 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void Gamepad_NoPadAndStreamMode()
+    public void Gamepad_PadFileAndStreamMode()
     {
-        Assert.Equal("{\"connected\":false,\"index\":-1,\"buttons\":0,\"battery\":null}", Bridge.GetGamepadState());
+        File.WriteAllText(Pads, "1 4096 2 3\n");
+        Assert.Equal("{\"connected\":true,\"index\":1,\"buttons\":4096,\"battery\":{\"type\":2,\"level\":3}}", Bridge.GetGamepadState());
         string on = "", off = "";
-        Ui(() => { on = Bridge.SetStreamMode(true, true); off = Bridge.SetStreamMode(false, true); });
+        Ui(() => on = Bridge.SetStreamMode(true, true));
+        File.WriteAllText(Pads, "");
+        Assert.Equal("{\"connected\":false,\"index\":-1,\"buttons\":0,\"battery\":null}", Bridge.GetGamepadState());
+        Ui(() => off = Bridge.SetStreamMode(false, true));
+        Assert.Equal("{\"connected\":true,\"index\":1,\"buttons\":4096}", Json(on).GetProperty("gamepad").GetRawText());
+        Assert.False(Json(off).GetProperty("gamepad").GetProperty("connected").GetBoolean());
         Assert.False(Json(on).GetProperty("ime").GetBoolean());
         Assert.True(Json(on).GetProperty("fullscreen").GetBoolean());
         Assert.True(Json(off).GetProperty("ime").GetBoolean());
@@ -110,6 +133,7 @@ public sealed class JobTests
         var first = Json(await Bridge.DownloadUsbip());
         var file = first.GetProperty("path").GetString()!;
         Assert.Equal(4_501_504, new FileInfo(file).Length);
+        Until(() => Logged().Contains("explorer " + file));
         Assert.True(Json(await Bridge.DownloadUsbip()).GetProperty("cached").GetBoolean());
         File.WriteAllText(file, "short");
         Assert.False(Json(await Bridge.DownloadUsbip()).GetProperty("cached").GetBoolean());
@@ -144,6 +168,20 @@ public sealed class JobTests
         Assert.Equal(300_000, new FileInfo(state.GetProperty("path").GetString()!).Length);
         Bridge.CancelUpdateDownload();
         Bridge.OpenDownloadedUpdate();
+
+        var slow = Serve("backend", "--port", "18182", "--files", Path.Combine(Temp, "slow"), "--latest", "2.4.0", "--rate", "50000");
+        try
+        {
+            Until(() => Ping("http://127.0.0.1:18182/app/getLastestVersion"));
+            Assert.True(Json(Bridge.StartUpdateDownload("http://127.0.0.1:18182/release/CyneRen-Setup-2.4.0.exe")).GetProperty("ok").GetBoolean());
+            Until(() => Json(Bridge.GetUpdateState()).GetProperty("received").GetInt64() > 0);
+            Bridge.CancelUpdateDownload();
+            Until(() => Json(Bridge.GetUpdateState()).GetProperty("status").GetString() != "downloading");
+        }
+        finally { slow.Kill(); }
+        var canceled = Json(Bridge.GetUpdateState());
+        Assert.Equal("canceled", canceled.GetProperty("status").GetString());
+        Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(canceled.GetProperty("path").GetString())!, "CyneRen-Setup-2.4.0.exe*"));
     }
 
     [Fact]
@@ -184,7 +222,7 @@ public sealed class JobTests
         Assert.Equal(30, start.GetProperty("fps").GetInt32());
         Assert.Equal("borderless", start.GetProperty("mode").GetString());
         Assert.Equal("HEVC", start.GetProperty("codec").GetString());
-        Until(() => Bridge.GetStreamLogById(Host).Contains("Received first video packet"));
+        Until(() => Bridge.GetStreamLogById(Host).Contains("after-reveal"));
         Assert.Contains("Launch response", Bridge.GetStreamLog());
         Assert.True(Json(Bridge.GetStreamStateById(Host)).GetProperty("running").GetBoolean());
         Assert.False(Json(Bridge.StartStreamHost(Host, "", 1920, 1080, 60, 20000, "", "")).GetProperty("ok").GetBoolean());
@@ -197,6 +235,47 @@ public sealed class JobTests
         Assert.True(Json(Bridge.PrewarmStreamHost(Host, "大屏", 1920, 1080, 60, 20000, "windowed", "")).GetProperty("reused").GetBoolean());
         Bridge.StopBackground();
         Assert.Equal(0, Json(Bridge.StopStreamHost()).GetProperty("sessions").GetInt32());
+    }
+
+    /// <summary>
+    /// The page streams, the user closes the stream window, the page streams again with the same
+    /// settings, and the host ends the session: the page's hooks follow each stage.
+    /// </summary>
+    [Fact]
+    public void Streaming_StagesThroughThePage()
+    {
+        Pair();
+        var lines = new List<string>();
+        using var shell = Shell(@"(async () => {
+  const b = chrome.webview.hostObjects.bridge, a = ['" + Host + @"', '桌面', 1280, 720, 60, 15000, 'borderless', '{}'];
+  const sleep = ms => new Promise(r => setTimeout(r, ms));
+  const until = async f => { let s; while (!f(s = JSON.parse(await b.GetStreamState()))) await sleep(100); return s; };
+  console.log('start ' + await b.StartStreamHost(...a));
+  console.log('connected ' + JSON.stringify(await until(s => s.connected)));
+  await until(s => s.suspended);
+  await sleep(1000);
+  console.log('again ' + await b.StartStreamHost(...a));
+  await until(s => s.ended);
+  b.CloseWindow();
+})();", lines);
+        string[] Page() { lock (lines) return lines.Where(l => l.StartsWith("[page] ")).Select(l => l.Substring(7)).ToArray(); }
+        string[] Hooks() => Page().Where(l => l.StartsWith("stream ")).ToArray();
+        Until(() => Hooks().Length == 2 && Page().Any(l => l.StartsWith("connected ")), 60);
+        Assert.Equal(new[] { "stream connected", "stream suspending" }, Hooks());
+        Assert.Contains("\"title\":\"桌面 - " + Host + "\"", Page().Single(l => l.StartsWith("connected ")));
+        var window = Xdo("search --onlyvisible --class SDL_app");
+        Assert.NotEqual("", window);
+
+        Xdo("windowactivate --sync " + window + " key alt+F4");
+        Until(() => Hooks().Length == 3, 3);
+        Until(() => Hooks().Length == 5);
+        Assert.Contains("\"reused\":true", Page().Single(l => l.StartsWith("again ")));
+        Assert.Equal(window, Xdo("search --onlyvisible --class SDL_app"));
+
+        using var http = new System.Net.Http.HttpClient();
+        Assert.Contains("<cancel>1</cancel>", http.GetStringAsync("http://" + Host + "/cancel").Result);
+        Assert.True(shell.WaitForExit(30000));
+        Assert.Equal(new[] { "stream connected", "stream suspending", "stream suspended", "stream connected", "stream suspending", "stream ended" }, Hooks());
     }
 
     [Fact]
@@ -221,7 +300,8 @@ public sealed class JobTests
         var info = Json(Bridge.GetHostInfo());
         Assert.Equal("CyneRen", info.GetProperty("app").GetString());
         Assert.Equal(Bridge.GetSettingsPath(), info.GetProperty("settingsPath").GetString());
-        Assert.NotEqual(System.Text.Json.JsonValueKind.Null, info.GetProperty("screen").ValueKind);
+        Assert.Equal(info.GetProperty("screen").GetProperty("w").GetInt32(), info.GetProperty("display").GetProperty("w").GetInt32());
+        Assert.Equal(info.GetProperty("screen").GetProperty("h").GetInt32(), info.GetProperty("display").GetProperty("h").GetInt32());
         Assert.Equal(1, Bridge.Ping());
     }
 }

@@ -13,6 +13,8 @@ public sealed class Stands : IDisposable
     public const string Api = "http://127.0.0.1:18181";
     public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", ".."));
     public static readonly string Temp = Path.Combine(Path.GetTempPath(), "cyneren-tests-" + Guid.NewGuid().ToString("N"));
+    public static readonly string ShellLog = Path.Combine(Temp, "shell-stub.log");
+    public static readonly string Pads = Path.Combine(Temp, "pads.txt");
     private readonly List<Process> _services = new();
     public static ShellForm Form { get; private set; } = null!;
     public static CloudBridge Bridge { get; private set; } = null!;
@@ -23,6 +25,8 @@ public sealed class Stands : IDisposable
         Environment.SetEnvironmentVariable("SELDAREL_API_BASE", Api);
         Environment.SetEnvironmentVariable("SELDAREL_USBIP_URL", Api + "/release/usbipd-win_5.3.0_x64.msi");
         Environment.SetEnvironmentVariable("USBIPD_STUB_STATE", Path.Combine(Temp, "usbipd.json"));
+        Environment.SetEnvironmentVariable("SHELL_STUB_LOG", ShellLog);
+        Environment.SetEnvironmentVariable("XINPUT_STUB_PADS", Pads);
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "cmd") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         var ini = StreamOptions.PortableIni(StreamEngine.ResolveExe()!)!;
         if (File.Exists(ini)) File.Delete(ini);
@@ -53,7 +57,7 @@ public sealed class Stands : IDisposable
         return p;
     }
 
-    private static bool Ping(string url)
+    public static bool Ping(string url)
     {
         try { using var http = new System.Net.Http.HttpClient(); return http.GetAsync(url).Result.IsSuccessStatusCode; }
         catch { return false; }
@@ -71,6 +75,24 @@ public sealed class Stands : IDisposable
     }
 
     public static JsonElement Json(string text) => JsonDocument.Parse(text).RootElement.Clone();
+
+    public static string Logged() => File.Exists(ShellLog) ? File.ReadAllText(ShellLog) : "";
+
+    /// <summary>
+    /// Starts CyneRen.exe beside the tests with the page script standing in for the user, as the
+    /// README does; the lines it prints are collected until it closes.
+    /// </summary>
+    public static Process Shell(string pageScript, List<string> lines)
+    {
+        var script = Path.Combine(Temp, Guid.NewGuid().ToString("N") + ".js");
+        File.WriteAllText(script, pageScript);
+        var psi = new ProcessStartInfo("mono", "CyneRen.exe --no-elevate") { UseShellExecute = false, WorkingDirectory = AppContext.BaseDirectory, RedirectStandardError = true };
+        psi.Environment["SELDAREL_PAGE_SCRIPT"] = script;
+        var p = Process.Start(psi)!;
+        p.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+        p.BeginErrorReadLine();
+        return p;
+    }
 
     public void Dispose()
     {

@@ -3,8 +3,8 @@
  * started hidden; until its log shows video, every window of its process is kept hidden, and a
  * ShowGuard (a WinEvent hook installed on the UI thread) hides each window of the process the
  * moment it is shown, except the one handle it is told to keep. The stream window is the engine's
- * SDL window. Where user32 is absent (not Windows), every member gives the neutral answer: no
- * window, false, empty text.
+ * SDL window. Where user32 or one of its entry points is absent, every member gives the neutral
+ * answer: no window, false, empty text.
  */
 using System.Diagnostics;
 using System.Runtime.InteropServices;
@@ -14,7 +14,6 @@ namespace CyneRen;
 
 internal static class EngineWindow
 {
-    private static readonly bool HasUser32 = Environment.OSVersion.Platform == PlatformID.Win32NT;
     private const string StreamWindowClass = "SDL_app";
     private const int SW_HIDE = 0, SW_SHOW = 5, GWL_EXSTYLE = -20, GA_ROOT = 2, OBJID_WINDOW = 0;
     private const int WS_EX_TOOLWINDOW = 0x80, WS_EX_APPWINDOW = 0x40000;
@@ -224,7 +223,6 @@ internal static class EngineWindow
 
     private static T Call<T>(Func<T> call, T neutral)
     {
-        if (!HasUser32) return neutral;
         try { return call(); }
         catch (DllNotFoundException) { return neutral; }
         catch (EntryPointNotFoundException) { return neutral; }

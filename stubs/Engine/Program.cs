@@ -5,8 +5,9 @@
  * It talks to the streaming host (the host server stand-in) over HTTP and keeps its pairing records
  * where the shell's HostIdentity and StreamOptions read them: in the portable configuration beside
  * it, "Moonlight Game Streaming Project/Moonlight.ini", under [hosts] and [Pairnames]. There is no
- * video: a stream asks the host to launch, logs the lines the shell watches for, and then runs
- * until the host ends the session (with --quit-after) or it is killed. Everything is logged to stderr.
+ * video: a stream asks the host to launch, logs the lines the shell watches for, opens its stream
+ * window (see StreamWindow), and then runs until the host ends the session (with --quit-after), the
+ * window is closed or it is killed. Everything is logged to stderr.
  */
 using System.Net.Http;
 using System.Xml.Linq;
@@ -100,6 +101,7 @@ internal static class Program
             return 4;
         }
         Log("Received first video packet");
+        StreamWindow.Open(app + " - " + host, resolution, args.Contains("--start-hidden"), Option(args, "--display-mode", "borderless") == "borderless", Log);
         Log("Video stream is " + resolution + " at " + fps + " FPS");
         while ((string?)Request(host, "/serverinfo?uniqueid=" + client, false).Element("currentgame") != "0")
             Thread.Sleep(1000);

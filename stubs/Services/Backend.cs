@@ -5,7 +5,8 @@
  *   GET  /user/info              the user of the Authorization token; 401 without a token it issued
  *   POST /echo                   the method, headers and posted body back as JSON
  *   GET  /release/<file>         a file under files/release
- * Anything else is 404 with an empty body. On start it puts a usbipd installer of the size the
+ * Anything else is 404 with an empty body. With --rate BYTES_PER_SECOND the files are sent no faster
+ * than that, as over a slow network, so that a download can be stopped midway. On start it puts a usbipd installer of the size the
  * shell expects and an update file of the --latest version under files/release when they are missing.
  */
 using System.Collections.Concurrent;
@@ -20,12 +21,14 @@ internal static class Backend
     private const long UsbipInstallerBytes = 4_501_504;
     private static readonly ConcurrentDictionary<string, string> Tokens = new();
     private static string _release = "";
+    private static long _rate;
 
     public static void Run(string[] args)
     {
         var port = int.Parse(Program.Option(args, "--port", "18080"));
         var files = Program.Option(args, "--files", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "backend-files"));
         _release = Path.Combine(files, "release");
+        _rate = long.Parse(Program.Option(args, "--rate", "0"));
         Directory.CreateDirectory(_release);
         Provide(Path.Combine(_release, "usbipd-win_5.3.0_x64.msi"), UsbipInstallerBytes);
         Provide(Path.Combine(_release, "CyneRen-Setup-" + Program.Option(args, "--latest", "2.3.0") + ".exe"), 300_000);
@@ -131,7 +134,23 @@ internal static class Backend
         using var input = File.OpenRead(file);
         c.Response.ContentType = "application/octet-stream";
         c.Response.ContentLength64 = input.Length;
-        input.CopyTo(c.Response.OutputStream);
+        if (_rate <= 0)
+        {
+            input.CopyTo(c.Response.OutputStream);
+            return;
+        }
+        // Sends a tenth of a second's worth at a time, each once the rate allows it.
+        var buffer = new byte[Math.Max(1, Math.Min(65536, _rate / 10))];
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        long sent = 0;
+        int n;
+        while ((n = input.Read(buffer, 0, buffer.Length)) > 0)
+        {
+            var due = TimeSpan.FromSeconds((double)sent / _rate) - clock.Elapsed;
+            if (due > TimeSpan.Zero) Thread.Sleep(due);
+            c.Response.OutputStream.Write(buffer, 0, n);
+            sent += n;
+        }
     }
 
     /// <summary>A JSON body as parsed JSON, a form body as an object of its fields, anything else as text.</summary>

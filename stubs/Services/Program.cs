@@ -1,6 +1,6 @@
 /*
  * Stand-ins for the outside services the shell talks to, one per verb (see README):
- *   backend [--port 18080] [--files DIR] [--latest 2.3.0]   the backend service
+ *   backend [--port 18080] [--files DIR] [--latest 2.3.0] [--rate BYTES_PER_SECOND]   the backend service
  *   host [--port 47989] [--https-port 47984] [--pin 1234] [--name PC]   the streaming host server
  *   usbipd list | state | bind --busid ID | unbind --busid ID   the usbipd command line
  * The servers listen on 127.0.0.1 only and run until they are stopped.
