@@ -15,7 +15,7 @@ internal static class StreamWindow
 {
     private const string X11 = "libX11.so.6";
     private const int ClientMessage = 33, PropModeReplace = 0;
-    private const long StructureNotifyMask = 1 << 17, XaCardinal = 6;
+    private const long XaCardinal = 6;
 
     [StructLayout(LayoutKind.Sequential)] private struct ClassHint { public string Name, Class; }
 
@@ -28,7 +28,6 @@ internal static class StreamWindow
     [DllImport(X11)] private static extern int XChangeProperty(IntPtr display, IntPtr window, IntPtr property, IntPtr type, int format, int mode, byte[] data, int count);
     [DllImport(X11)] private static extern int XChangeProperty(IntPtr display, IntPtr window, IntPtr property, IntPtr type, int format, int mode, long[] data, int count);
     [DllImport(X11)] private static extern int XSetWMProtocols(IntPtr display, IntPtr window, IntPtr[] protocols, int count);
-    [DllImport(X11)] private static extern int XSelectInput(IntPtr display, IntPtr window, IntPtr mask);
     [DllImport(X11)] private static extern int XMapWindow(IntPtr display, IntPtr window);
     [DllImport(X11)] private static extern int XWithdrawWindow(IntPtr display, IntPtr window, int screen);
     [DllImport(X11)] private static extern int XFlush(IntPtr display);
@@ -59,7 +58,6 @@ internal static class StreamWindow
         var protocols = XInternAtom(d, "WM_PROTOCOLS", false);
         var delete = XInternAtom(d, "WM_DELETE_WINDOW", false);
         XSetWMProtocols(d, w, new[] { delete }, 1);
-        XSelectInput(d, w, (IntPtr)StructureNotifyMask);
         if (!hidden) XMapWindow(d, w);
         XFlush(d);
         log("Stream window opened: " + title);

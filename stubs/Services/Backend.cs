@@ -5,9 +5,10 @@
  *   GET  /user/info              the user of the Authorization token; 401 without a token it issued
  *   POST /echo                   the method, headers and posted body back as JSON
  *   GET  /release/<file>         a file under files/release
- * Anything else is 404 with an empty body. With --rate BYTES_PER_SECOND the files are sent no faster
- * than that, as over a slow network, so that a download can be stopped midway. On start it puts a usbipd installer of the size the
- * shell expects and an update file of the --latest version under files/release when they are missing.
+ * Anything else is 404 with an empty body. With --rate BYTES_PER_SECOND the files are sent no
+ * faster than that, as over a slow network, so that a download can be stopped midway. On start it
+ * puts a usbipd installer of the size the shell expects and an update file of the --latest version
+ * under files/release when they are missing.
  */
 using System.Collections.Concurrent;
 using System.Net;

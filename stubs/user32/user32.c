@@ -178,6 +178,9 @@ static int skips_taskbar(Window w)
     return found;
 }
 
+/* A tool window is kept off the taskbar; an app window is on it. */
+static int ex_style(int skips) { return skips ? WS_EX_TOOLWINDOW : WS_EX_APPWINDOW; }
+
 /* A mapped window's state is the window manager's to change; an unmapped one's is read when it is mapped. */
 static void set_skips_taskbar(Window w, int on)
 {
@@ -381,7 +384,7 @@ int AttachThreadInput(uint32_t attach, uint32_t attach_to, int on) { return 1; }
 int GetWindowLongA(void *hwnd, int index)
 {
     if (index != GWL_EXSTYLE || !enter()) return 0;
-    int style = skips_taskbar((Window)hwnd) ? WS_EX_TOOLWINDOW : WS_EX_APPWINDOW;
+    int style = ex_style(skips_taskbar((Window)hwnd));
     return leave() ? style : 0;
 }
 
@@ -392,7 +395,7 @@ int SetWindowLongA(void *hwnd, int index, int value)
     Window w = (Window)hwnd;
     int skips = skips_taskbar(w), wanted = (value & WS_EX_TOOLWINDOW) != 0;
     if (wanted != skips) set_skips_taskbar(w, wanted);
-    return leave() ? (skips ? WS_EX_TOOLWINDOW : WS_EX_APPWINDOW) : 0;
+    return leave() ? ex_style(skips) : 0;
 }
 
 static int pointer(POINT *point)
