@@ -550,16 +550,16 @@ public sealed class StreamEngine
             MarkEnded(replace);
         }
 
-        // Clears the prewarm and suspend state. Resuming is set so the watcher does not mistake
-        // the still-invisible window for a user hide while Reveal runs.
+        // Clears the prewarm and suspend state. Resuming is set, before Suspended is cleared, so
+        // the watcher does not mistake the still-invisible window for a user hide while Reveal runs.
         if (reuse != null)
         {
             reuse.Prewarm = false;
             reuse.Prewarmed = false;
             reuse.PrewarmStartedAt = default;
+            reuse.Resuming = true;
             reuse.Suspended = false;
             reuse.SuspendedAt = default;
-            reuse.Resuming = true;
             try
             {
                 Diag(reuse, "resume-reuse " + EngineWindow.Describe(reuse.WindowHandle));
@@ -893,15 +893,17 @@ public sealed class StreamEngine
                                 continue;
                             }
                             // Suspension happens once and notifies the form. A window still hidden
-                            // 300 s after suspension gets the process killed.
-                            if (!session.Suspended)
+                            // 300 s after suspension gets the process killed. Suspended is read
+                            // before Resuming, so a reuse that began since the checks above is
+                            // not suspended again.
+                            if (!session.Suspended && !session.Resuming)
                             {
                                 session.Suspended = true;
                                 session.SuspendedAt = DateTime.UtcNow;
                                 Diag(session, "suspended-close");
                                 _form.NotifyStreamSuspended();
                             }
-                            else if ((DateTime.UtcNow - session.SuspendedAt).TotalSeconds > 300)
+                            else if (session.Suspended && (DateTime.UtcNow - session.SuspendedAt).TotalSeconds > 300)
                             {
                                 Diag(session, "suspended-timeout");
                                 Kill(p);
