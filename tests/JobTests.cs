@@ -165,11 +165,13 @@ public sealed class JobTests
         var state = Json(Bridge.GetUpdateState());
         Assert.Equal("done", state.GetProperty("status").GetString());
         Assert.Equal(100, state.GetProperty("percent").GetInt32());
-        Assert.Equal(300_000, new FileInfo(state.GetProperty("path").GetString()!).Length);
+        var setup = state.GetProperty("path").GetString()!;
+        Assert.Equal(state.GetProperty("total").GetInt64(), new FileInfo(setup).Length);
         Bridge.CancelUpdateDownload();
-        Bridge.OpenDownloadedUpdate();
+        Assert.True(Bridge.OpenDownloadedUpdate());
+        Until(() => Logged().Contains("installer " + setup + "\n"));
 
-        var slow = Serve("backend", "--port", "18182", "--files", Path.Combine(Temp, "slow"), "--latest", "2.4.0", "--rate", "50000");
+        var slow = Serve("backend", "--port", "18182", "--files", Path.Combine(Temp, "slow"), "--latest", "2.4.0", "--rate", "5000");
         try
         {
             Until(() => Ping("http://127.0.0.1:18182/app/getLastestVersion"));
@@ -181,6 +183,7 @@ public sealed class JobTests
         finally { slow.Kill(); }
         var canceled = Json(Bridge.GetUpdateState());
         Assert.Equal("canceled", canceled.GetProperty("status").GetString());
+        Assert.False(Bridge.OpenDownloadedUpdate());
         Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(canceled.GetProperty("path").GetString())!, "CyneRen-Setup-2.4.0.exe*"));
     }
 

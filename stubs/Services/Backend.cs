@@ -7,8 +7,8 @@
  *   GET  /release/<file>         a file under files/release
  * Anything else is 404 with an empty body. With --rate BYTES_PER_SECOND the files are sent no
  * faster than that, as over a slow network, so that a download can be stopped midway. On start it
- * puts a usbipd installer of the size the shell expects and an update file of the --latest version
- * under files/release when they are missing.
+ * puts a usbipd installer of the size the shell expects under files/release when it is missing, and
+ * a copy of this program as the installer of the --latest version, which it acts as when started.
  */
 using System.Collections.Concurrent;
 using System.Net;
@@ -32,7 +32,7 @@ internal static class Backend
         _rate = long.Parse(Program.Option(args, "--rate", "0"));
         Directory.CreateDirectory(_release);
         Provide(Path.Combine(_release, "usbipd-win_5.3.0_x64.msi"), UsbipInstallerBytes);
-        Provide(Path.Combine(_release, "CyneRen-Setup-" + Program.Option(args, "--latest", "2.3.0") + ".exe"), 300_000);
+        File.Copy(typeof(Program).Assembly.Location, Path.Combine(_release, "CyneRen-Setup-" + Program.Option(args, "--latest", "2.3.0") + ".exe"), true);
         Program.Serve(port, Handle);
     }
 

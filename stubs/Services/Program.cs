@@ -3,6 +3,9 @@
  *   backend [--port 18080] [--files DIR] [--latest 2.3.0] [--rate BYTES_PER_SECOND]   the backend service
  *   host [--port 47989] [--https-port 47984] [--pin 1234] [--name PC]   the streaming host server
  *   usbipd list | state | bind --busid ID | unbind --busid ID   the usbipd command line
+ * Started under a CyneRen-Setup- name, as the backend serves it, it stands in for the next shell
+ * version's installer: it records `installer PATH-OF-ITSELF` as one line on stdout and in the file
+ * that SHELL_STUB_LOG names, and exits.
  * The servers listen on 127.0.0.1 only and run until they are stopped.
  */
 namespace Stubs;
@@ -11,6 +14,8 @@ internal static class Program
 {
     private static int Main(string[] args)
     {
+        var self = typeof(Program).Assembly.Location;
+        if (Path.GetFileName(self).StartsWith("CyneRen-Setup-", StringComparison.Ordinal)) return Installer(self);
         var verb = args.Length > 0 ? args[0] : "";
         var rest = args.Skip(1).ToArray();
         switch (verb)
@@ -22,6 +27,15 @@ internal static class Program
                 Console.Error.WriteLine("usage: Services.exe backend|host|usbipd [options]");
                 return 2;
         }
+    }
+
+    private static int Installer(string self)
+    {
+        var line = "installer " + self;
+        Console.WriteLine(line);
+        var log = Environment.GetEnvironmentVariable("SHELL_STUB_LOG");
+        if (!string.IsNullOrEmpty(log)) File.AppendAllText(log, line + "\n");
+        return 0;
     }
 
     /// <summary>The value after the named option, or the fallback when the option is absent.</summary>
