@@ -202,6 +202,33 @@ public sealed class JobTests
         Assert.True(probe.GetProperty("ok").GetBoolean());
         Assert.True(probe.GetProperty("up").GetBoolean());
         Assert.False(Json(Bridge.ProbeHost("127.0.0.1:1")).GetProperty("up").GetBoolean());
+
+        // A host paired before whose HTTPS port accepts but never answers the handshake.
+        Pair();
+        var stalled = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        stalled.Start();
+        using var info = new System.Net.HttpListener();
+        info.Prefixes.Add("http://127.0.0.1:48097/");
+        info.Start();
+        info.BeginGetContext(r =>
+        {
+            var c = info.EndGetContext(r);
+            var xml = System.Text.Encoding.UTF8.GetBytes("<root><uniqueid>stall</uniqueid><HttpsPort>" + ((System.Net.IPEndPoint)stalled.LocalEndpoint).Port + "</HttpsPort></root>");
+            c.Response.OutputStream.Write(xml, 0, xml.Length);
+            c.Response.Close();
+        }, null);
+        var ini = StreamOptions.PortableIni(StreamEngine.ResolveExe()!)!;
+        var paired = File.ReadAllLines(ini);
+        var cert = paired.First(l => l.Contains("\\srvcert="));
+        var hosts = Array.IndexOf(paired, "[hosts]") + 1;
+        File.WriteAllLines(ini, paired.Take(hosts).Concat(["9\\manualaddress=127.0.0.1", "9\\manualport=48097", "9\\uuid=stall", "9" + cert.Substring(cert.IndexOf('\\'))]).Concat(paired.Skip(hosts)));
+        var stalledProbe = Task.Run(() => Bridge.ProbeHost("127.0.0.1:48097"));
+        try
+        {
+            Assert.True(stalledProbe.Wait(10000));
+            Assert.False(Json(stalledProbe.Result).GetProperty("localPaired").GetBoolean());
+        }
+        finally { File.WriteAllLines(ini, paired); stalled.Stop(); }
     }
 
     private static void Pair()
@@ -279,6 +306,26 @@ public sealed class JobTests
         Assert.Contains("<cancel>1</cancel>", http.GetStringAsync("http://" + Host + "/cancel").Result);
         Assert.True(shell.WaitForExit(30000));
         Assert.Equal(new[] { "stream connected", "stream suspending", "stream suspended", "stream connected", "stream suspending", "stream ended" }, Hooks());
+
+        // The stream ends while the page is still confirming the suspend that the minimize began.
+        ShellForm shown = null!;
+        var ends = 0;
+        Ui(() =>
+        {
+            shown = new ShellForm();
+            shown.SizeChanged += (_, _) => { if (shown.WindowState == System.Windows.Forms.FormWindowState.Minimized && ends++ == 0) shown.BeginInvoke(shown.ResumeWebViewAfterStream); };
+            shown.Show();
+            shown.NotifyStreamConnected();
+            shown.MinimizeForStream();
+        });
+        Until(() => ends > 0);
+        Ui(() =>
+        {
+            var web = shown.Controls.OfType<Microsoft.Web.WebView2.WinForms.WebView2>().Single();
+            Assert.True(web.Visible);
+            Assert.False(web.CoreWebView2!.IsSuspended);
+            shown.Close();
+        });
     }
 
     [Fact]

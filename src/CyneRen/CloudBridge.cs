@@ -352,7 +352,8 @@ public sealed class CloudBridge
 
     private static string MediaDir()
     {
-        var dir = Path.Combine(AppContext.BaseDirectory, "data", "media");
+        // Beside the WebView2 folder, as the shell maps it to seldarel.user.
+        var dir = Path.Combine(Path.GetDirectoryName(ShellForm.ResolveDataDir())!, "media");
         Directory.CreateDirectory(dir);
         return dir;
     }

@@ -195,7 +195,12 @@ internal static class HostIdentity
                 false,
                 (_, _, _, _) => true
             );
-            ssl.AuthenticateAsClient(host);
+            // The handshake is abandoned after 2 seconds too, so a host that never answers it
+            // gives no match instead of blocking the caller.
+            if (!ssl.AuthenticateAsClientAsync(host).Wait(2000))
+            {
+                return false;
+            }
             using var actual = ssl.RemoteCertificate == null ? null : new X509Certificate2(ssl.RemoteCertificate);
             // Both certificates are compared by their hash strings, case-insensitively.
             return actual != null && string.Equals(

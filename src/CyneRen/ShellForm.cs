@@ -437,6 +437,9 @@ public sealed class ShellForm : Form
         try
         {
             var result = await core.ExecuteScriptAsync("window.__seldarelStreamSuspending && window.__seldarelStreamSuspending();");
+            // A hide or resume ran while the page was confirming, so this suspend is dropped and
+            // the page is told to watch again.
+            if (version != _webSuspendVersion) { _ = StartStreamWatchingAsync(); return; }
             // If the page does not confirm, the control is only hidden and the page keeps running.
             if (!string.Equals(result, "true", StringComparison.OrdinalIgnoreCase)) { LogWebViewSuspend("stream-start: page refused suspend"); HideWebViewNow(); return; }
             // Hidden and flagged before the await, so a resume during TrySuspendAsync sees state
@@ -481,17 +484,15 @@ public sealed class ShellForm : Form
     private void ResumeWebViewNow()
     {
         var core = _web.CoreWebView2;
-        // Nothing to do when the control is neither hidden nor suspended.
-        if (!_webSuspended && (core == null || !core.IsSuspended)) return;
+        // Nothing to do when the control is neither hidden nor suspended, nor a suspend in flight.
+        if (!_webSuspended && !_webSuspending && (core == null || !core.IsSuspended)) return;
         // Invalidates any suspend still in flight.
         _webSuspendVersion++;
         try
         {
-            if (core != null)
-            {
-                if (core.IsSuspended) core.Resume();
-                _web.Visible = true;
-            }
+            // Shown even without a core, as HideWebViewNow may have hidden it before initialization.
+            if (core != null && core.IsSuspended) core.Resume();
+            _web.Visible = true;
             _webSuspended = false;
             _streamWasSuspended = false;
             _webResumeAttempts = 0;
@@ -540,7 +541,7 @@ public sealed class ShellForm : Form
 
     /// <summary>用户数据目录优先放在程序目录。某些用户（例如复制到 Downloads 的第二份副本）
     /// 对程序目录没有写权限时，WebView2 会因共享进程错误停在空白页；这时回退到当前用户的本地应用数据目录。</summary>
-    private static string ResolveDataDir()
+    internal static string ResolveDataDir()
     {
         // Tries the program directory first, then the per-user local application data folder.
         foreach (var dir in new[] { Path.Combine(AppContext.BaseDirectory, "data", "WebView2"), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CyneRen", "WebView2") })
@@ -600,8 +601,10 @@ public sealed class ShellForm : Form
         var core = _web.CoreWebView2;
         // 整站借稳定域名加载，localStorage 等和浏览器版共享
         core.SetVirtualHostNameToFolderMapping("seldarel.app", webRoot, CoreWebView2HostResourceAccessKind.Allow);
-        // The media folder is created before mapping so the host name has an existing target.
-        var mediaDir = Path.Combine(AppContext.BaseDirectory, "data", "media");
+        // The media folder is created before mapping so the host name has an existing target. It
+        // sits beside the WebView2 folder, so it follows the same fallback when the program
+        // directory is not writable.
+        var mediaDir = Path.Combine(Path.GetDirectoryName(ResolveDataDir())!, "media");
         Directory.CreateDirectory(mediaDir);
         core.SetVirtualHostNameToFolderMapping("seldarel.user", mediaDir, CoreWebView2HostResourceAccessKind.Allow); // 2.0.38：让页面直接把本地壁纸文件 URL 交给 Chromium 渲染
         core.Settings.IsStatusBarEnabled = false;

@@ -305,6 +305,8 @@ public sealed class StreamEngine
             {
                 _pairOut.Clear();
                 _pairErr.Clear();
+                // The previous run has exited (checked above), so its process object is released.
+                _pair?.Dispose();
                 _pair = p;
                 _pairStarted = DateTime.UtcNow;
                 _pairHost = host;
@@ -782,6 +784,14 @@ public sealed class StreamEngine
         {
             while (IsRunning(p))
             {
+                // A prewarm whose window or video never comes is killed after the same 180 s as
+                // one that is never shown.
+                if (session.Prewarm && (DateTime.UtcNow - session.PrewarmStartedAt).TotalSeconds > 180)
+                {
+                    Diag(session, "prewarm-timeout");
+                    Kill(p);
+                    return;
+                }
                 // Search stage: until a stream window appears, all engine windows are re-hidden
                 // every 5 ms.
                 var (h, _) = EngineWindow.FindStreamWindow(p);
@@ -1154,7 +1164,11 @@ public sealed class StreamEngine
                      .Where(kv => kv.Value.Ended && kv.Value.EndedAt < cutoff)
                      .Select(kv => kv.Key)
                      .ToList())
+        {
+            // The process ended over 10 minutes ago, so its object is released with the record.
+            _streams[key].Proc.Dispose();
             _streams.Remove(key);
+        }
     }
 
     /// <summary>

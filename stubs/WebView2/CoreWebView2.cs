@@ -89,11 +89,16 @@ var document = { elements: {}, getElementById: function (id) { return this.eleme
 
     public void AddHostObjectToScript(string name, object rawObject) => _hostObjects[name] = rawObject;
 
-    /// <summary>Answers with the JSON of the script's value; a script that throws gives "null".</summary>
+    /// <summary>
+    /// Answers later on the UI thread, as the real one does, with the JSON of the script's value; a
+    /// script that throws gives "null".
+    /// </summary>
     public Task<string> ExecuteScriptAsync(string javaScript)
     {
         if (IsSuspended) throw new InvalidOperationException("The page is suspended.");
-        return Task.FromResult(_page == null ? "null" : Run(_page, javaScript));
+        var answer = new TaskCompletionSource<string>();
+        Post(() => answer.SetResult(_page == null ? "null" : Run(_page, javaScript)));
+        return answer.Task;
     }
 
     public Task<bool> TrySuspendAsync()
