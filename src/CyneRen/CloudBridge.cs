@@ -350,9 +350,9 @@ public sealed class CloudBridge
         catch { }
     }
 
-    private static string MediaDir()
+    internal static string MediaDir()
     {
-        // Beside the WebView2 folder, as the shell maps it to seldarel.user.
+        // Beside the WebView2 folder; the shell maps it to seldarel.user.
         var dir = Path.Combine(Path.GetDirectoryName(ShellForm.ResolveDataDir())!, "media");
         Directory.CreateDirectory(dir);
         return dir;

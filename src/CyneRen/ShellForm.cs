@@ -602,10 +602,9 @@ public sealed class ShellForm : Form
         // 整站借稳定域名加载，localStorage 等和浏览器版共享
         core.SetVirtualHostNameToFolderMapping("seldarel.app", webRoot, CoreWebView2HostResourceAccessKind.Allow);
         // The media folder is created before mapping so the host name has an existing target. It
-        // sits beside the WebView2 folder, so it follows the same fallback when the program
-        // directory is not writable.
-        var mediaDir = Path.Combine(Path.GetDirectoryName(ResolveDataDir())!, "media");
-        Directory.CreateDirectory(mediaDir);
+        // is the bridge's wallpaper folder, which follows the WebView2 folder's fallback when the
+        // program directory is not writable.
+        var mediaDir = CloudBridge.MediaDir();
         core.SetVirtualHostNameToFolderMapping("seldarel.user", mediaDir, CoreWebView2HostResourceAccessKind.Allow); // 2.0.38：让页面直接把本地壁纸文件 URL 交给 Chromium 渲染
         core.Settings.IsStatusBarEnabled = false;
         core.Settings.AreDefaultContextMenusEnabled = false; // 参考客户端风格：不要浏览器右键菜单
