@@ -61,15 +61,15 @@ public sealed class RuleTests
     public void StreamOptions_UsbForwardingListIsSortedAndDeduplicated()
     {
         var exe = PortableExe();
-        Assert.True(StreamOptions.AddUsbForwardingBound(exe, "2-1", true));
-        Assert.True(StreamOptions.AddUsbForwardingBound(exe, " 1-4 ", true));
-        Assert.True(StreamOptions.AddUsbForwardingBound(exe, "2-1", true));
+        Assert.True(StreamOptions.SetUsbForwardingBound(exe, "2-1", true));
+        Assert.True(StreamOptions.SetUsbForwardingBound(exe, " 1-4 ", true));
+        Assert.True(StreamOptions.SetUsbForwardingBound(exe, "2-1", true));
         var ini = StreamOptions.PortableIni(exe)!;
         Assert.Contains("usbforwardingbound=1-4, 2-1", File.ReadAllLines(ini));
-        Assert.True(StreamOptions.AddUsbForwardingBound(exe, "1-4", false));
+        Assert.True(StreamOptions.SetUsbForwardingBound(exe, "1-4", false));
         Assert.Contains("usbforwardingbound=2-1", File.ReadAllLines(ini));
-        Assert.False(StreamOptions.AddUsbForwardingBound(exe, " ", true));
-        Assert.False(StreamOptions.AddUsbForwardingBound(Path.Combine(Temp, "none", "engine.exe"), "2-1", true));
+        Assert.False(StreamOptions.SetUsbForwardingBound(exe, " ", true));
+        Assert.False(StreamOptions.SetUsbForwardingBound(Path.Combine(Temp, "none", "engine.exe"), "2-1", true));
     }
 
     [Fact]

@@ -227,7 +227,7 @@ public sealed class CloudBridge
         if (!IsOk(r)) return r;
         // Records the bus id in the stream options of the resolved engine executable; the returned
         // flag picks which message the page shows.
-        bool forwarded = StreamOptions.AddUsbForwardingBound(StreamEngine.ResolveExe(), busId, true);
+        bool forwarded = StreamOptions.SetUsbForwardingBound(StreamEngine.ResolveExe(), busId, true);
         return JsonSerializer.Serialize(new
         {
             ok = true,
@@ -242,7 +242,7 @@ public sealed class CloudBridge
         var r = UsbTools.Unbind(busId);
         if (!IsOk(r)) return r;
         // The result of removing the entry is ignored, so a successful unbind always reports ok.
-        StreamOptions.AddUsbForwardingBound(StreamEngine.ResolveExe(), busId, false);
+        StreamOptions.SetUsbForwardingBound(StreamEngine.ResolveExe(), busId, false);
         return JsonSerializer.Serialize(new { ok = true, message = "已停止共享并从串流配置移除" });
     }
 

@@ -4,7 +4,7 @@
  * missing or unreadable fields. The parsed instance feeds two outputs: AppendArguments adds
  * command-line switches for some settings, and ApplyPortableSettings writes others into the
  * [General] section of an INI file. That file is only used when a portable.dat marker sits beside
- * the executable. AddUsbForwardingBound rewrites one comma-separated list in the same section, and
+ * the executable. SetUsbForwardingBound rewrites one comma-separated list in the same section, and
  * both writers go through MergeGeneralSection.
  */
 using System.Text.Json;
@@ -224,7 +224,7 @@ internal sealed class StreamOptions
     }
 
     /// <summary>Persists a USB device's "forward to host" toggle in Moonlight.ini.</summary>
-    public static bool AddUsbForwardingBound(string exe, string busId, bool bound)
+    public static bool SetUsbForwardingBound(string exe, string busId, bool bound)
     {
         var ini = PortableIni(exe);
         // Returns false without touching the file when not portable or when busId is blank;
