@@ -1,4 +1,4 @@
-// One test a job of JOBS.md, through CloudBridge created by a real ShellForm.
+// One test a job of the shell, through CloudBridge created by a real ShellForm.
 using System.Diagnostics;
 using Xunit;
 using static CyneRen.Tests.Stands;

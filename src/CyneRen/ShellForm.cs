@@ -383,7 +383,7 @@ public sealed class ShellForm : Form
         _streamUiActive = false;
         ResumeWebViewNow();
         if (!wasSuspended) return;
-        var core = _web?.CoreWebView2;
+        var core = _web.CoreWebView2;
         // Skipped if the resume failed and the WebView is still suspended.
         if (core != null && !core.IsSuspended) _ = NotifyStreamEndedCoreAsync(core);
     }
@@ -604,8 +604,7 @@ public sealed class ShellForm : Form
         // The media folder is created before mapping so the host name has an existing target. It
         // is the bridge's wallpaper folder, which follows the WebView2 folder's fallback when the
         // program directory is not writable.
-        var mediaDir = CloudBridge.MediaDir();
-        core.SetVirtualHostNameToFolderMapping("seldarel.user", mediaDir, CoreWebView2HostResourceAccessKind.Allow); // 2.0.38：让页面直接把本地壁纸文件 URL 交给 Chromium 渲染
+        core.SetVirtualHostNameToFolderMapping("seldarel.user", CloudBridge.MediaDir(), CoreWebView2HostResourceAccessKind.Allow); // 2.0.38：让页面直接把本地壁纸文件 URL 交给 Chromium 渲染
         core.Settings.IsStatusBarEnabled = false;
         core.Settings.AreDefaultContextMenusEnabled = false; // 参考客户端风格：不要浏览器右键菜单
         core.Settings.IsZoomControlEnabled = false;          // 禁掉页面自身 Ctrl+滚轮 / Ctrl+ 缩放

@@ -241,7 +241,7 @@ public sealed class StreamEngine
         {
             ok = exe != null,
             path = exe ?? "",
-            version = version,
+            version,
             dir = exe == null ? "" : Path.GetDirectoryName(exe)!,
             pairRunning = IsRunning(_pair),
             streamRunning = activeCount > 0,
@@ -416,7 +416,7 @@ public sealed class StreamEngine
         {
             running,
             exitCode = code,
-            output = output,
+            output,
             error = err,
             elapsedMs = elapsed,
             paired = showConnect
@@ -651,8 +651,7 @@ public sealed class StreamEngine
             psi.ArgumentList.Add("--start-hidden");
             psi.ArgumentList.Add("--quit-after");
 
-            var cliDiag = "options mouseMode=" + options.MouseMode + " mouseRate=" + options.MouseReportRate;
-            DiagFile(host, cliDiag);
+            DiagFile(host, "options mouseMode=" + options.MouseMode + " mouseRate=" + options.MouseReportRate);
             DiagFile(host, "start " + exe + " " + string.Join(" ", psi.ArgumentList));
             var p = new Process { StartInfo = psi, EnableRaisingEvents = true };
             // The session is built before Start so the output handlers and the Exited handler
@@ -1057,7 +1056,7 @@ public sealed class StreamEngine
             connected = visible,
             title,
             exitCode = code,
-            output = output,
+            output,
             error = err,
             elapsedMs = (long)(DateTime.UtcNow - session.Started).TotalMilliseconds,
             sessionId = session.Id,
@@ -1260,5 +1259,5 @@ public sealed class StreamEngine
     /// Every failure response has this shape: ok set to false plus a message.
     /// </summary>
     private static string Error(string message) =>
-        JsonSerializer.Serialize(new { ok = false, message = message });
+        JsonSerializer.Serialize(new { ok = false, message });
 }

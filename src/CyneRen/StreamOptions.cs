@@ -115,7 +115,7 @@ internal sealed class StreamOptions
     /// Serializes every public property, including Shortcuts in its enumeration order, into one
     /// JSON string, so equal settings entered in the same order give equal strings.
     /// </summary>
-    public string Signature() => System.Text.Json.JsonSerializer.Serialize(this);
+    public string Signature() => JsonSerializer.Serialize(this);
 
     /// <summary>
     /// Only codec, decoder, HDR, vsync, aspect ratio, frame pacing, mouse mode, audio and shortcuts
@@ -134,7 +134,7 @@ internal sealed class StreamOptions
         args.Add("--audio-config"); args.Add(AudioConfig);
         // The whole shortcut map is passed as one argument holding a JSON object with the
         // lowercased names; nothing is added when it is empty.
-        if (Shortcuts.Count > 0) { args.Add("--keyboard-shortcuts"); args.Add(System.Text.Json.JsonSerializer.Serialize(Shortcuts)); }
+        if (Shortcuts.Count > 0) { args.Add("--keyboard-shortcuts"); args.Add(JsonSerializer.Serialize(Shortcuts)); }
     }
 
     /// <summary>Writes the stream options into the portable data folder's Moonlight.ini [General] section.</summary>
