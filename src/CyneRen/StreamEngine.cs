@@ -783,14 +783,9 @@ public sealed class StreamEngine
         {
             while (IsRunning(p))
             {
-                // A prewarm whose window or video never comes is killed after the same 180 s as
-                // one that is never shown.
-                if (session.Prewarm && (DateTime.UtcNow - session.PrewarmStartedAt).TotalSeconds > 180)
-                {
-                    Diag(session, "prewarm-timeout");
-                    Kill(p);
+                // A prewarm whose window or video never comes times out here.
+                if (PrewarmTimedOut(session))
                     return;
-                }
                 // Search stage: until a stream window appears, all engine windows are re-hidden
                 // every 5 ms.
                 var (h, _) = EngineWindow.FindStreamWindow(p);
@@ -846,16 +841,8 @@ public sealed class StreamEngine
                     var lastMouseState = "";
                     while (IsRunning(p))
                     {
-                        if (session.Prewarm)
-                        {
-                            // A prewarm that is never shown is killed 180 s after it was started.
-                            if ((DateTime.UtcNow - session.PrewarmStartedAt).TotalSeconds > 180)
-                            {
-                                Diag(session, "prewarm-timeout");
-                                Kill(p);
-                                return;
-                            }
-                        }
+                        if (PrewarmTimedOut(session))
+                            return;
                         // Mouse state is sampled every 500 ms and logged when it changes, or
                         // otherwise at the first sample taken 2 s after the last report.
                         if ((DateTime.UtcNow - lastMouseSample).TotalMilliseconds >= 500)
@@ -963,6 +950,19 @@ public sealed class StreamEngine
             session.WindowGuard = null;
             MarkEnded(session);
         }
+    }
+
+    /// <summary>
+    /// A prewarm that is never shown is killed 180 s after it was started, in the search stage as in
+    /// the monitoring stage; true when it was.
+    /// </summary>
+    private bool PrewarmTimedOut(StreamSession session)
+    {
+        if (!session.Prewarm || (DateTime.UtcNow - session.PrewarmStartedAt).TotalSeconds <= 180)
+            return false;
+        Diag(session, "prewarm-timeout");
+        Kill(session.Proc);
+        return true;
     }
 
     /// <summary>
