@@ -353,7 +353,7 @@ public sealed class CloudBridge
     internal static string MediaDir()
     {
         // Beside the WebView2 folder; the shell maps it to seldarel.user.
-        var dir = Path.Combine(Path.GetDirectoryName(ShellForm.ResolveDataDir())!, "media");
+        var dir = Path.Combine(Path.GetDirectoryName(ShellForm.DataDir.Value)!, "media");
         Directory.CreateDirectory(dir);
         return dir;
     }

@@ -539,9 +539,15 @@ public sealed class ShellForm : Form
         try { SetForegroundWindow(Handle); } catch { }
     }
 
+    /// <summary>
+    /// The WebView2 folder, resolved once, so that the bridge's media folder stays beside the folder
+    /// the page's host names were mapped with.
+    /// </summary>
+    internal static readonly Lazy<string> DataDir = new(ResolveDataDir);
+
     /// <summary>用户数据目录优先放在程序目录。某些用户（例如复制到 Downloads 的第二份副本）
     /// 对程序目录没有写权限时，WebView2 会因共享进程错误停在空白页；这时回退到当前用户的本地应用数据目录。</summary>
-    internal static string ResolveDataDir()
+    private static string ResolveDataDir()
     {
         // Tries the program directory first, then the per-user local application data folder.
         foreach (var dir in new[] { Path.Combine(AppContext.BaseDirectory, "data", "WebView2"), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CyneRen", "WebView2") })
@@ -586,7 +592,7 @@ public sealed class ShellForm : Form
         if (!await EnsureWebView2ReadyAsync()) { Close(); return; }
         try
         {
-            var dataDir = ResolveDataDir();
+            var dataDir = DataDir.Value;
             // A null browser folder means the installed runtime is used.
             var environment = await CoreWebView2Environment.CreateAsync(null, dataDir);
             await _web.EnsureCoreWebView2Async(environment);
